@@ -1,0 +1,331 @@
+namespace Flick
+{
+    using Flick.Objects;
+    using Flick.WindowUtils;
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel;
+    using System.IO;
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Input;
+    using System.Windows.Media;
+    using System.Windows.Media.Animation;
+    using System.Windows.Media.Imaging;
+
+    public class Flicktop
+    {
+        private System.Windows.Window mainWindow;
+        public System.Windows.Controls.Canvas mainCanvas;
+        public FlickPeerPanel targetPanel;
+        private System.Windows.Media.Animation.Storyboard showAnimation;
+        private System.Windows.Media.Animation.Storyboard hideAnimation;
+        public List<FlickObject> flickObjects = new List<FlickObject>();
+        private int lastScreen;
+        public int nextZIndex = 1;
+        private GlobalHotkey hotkey;
+        protected bool isShown;
+        private long lastAddTime;
+        private int delayCount;
+
+        public Flicktop()
+        {
+            this.lastAddTime = DateTime.Now.Ticks;
+            this.mainWindow = new System.Windows.Window();
+            this.mainWindow.AllowsTransparency = true;
+            this.mainWindow.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(100, 50, 50, 50));
+            this.mainWindow.Opacity = 0.0;
+            this.mainWindow.WindowStyle = WindowStyle.None;
+            this.mainWindow.Topmost = true;
+            this.mainWindow.KeyDown += new System.Windows.Input.KeyEventHandler(this.onKeyDown);
+            this.mainWindow.Closing += new CancelEventHandler(this.onClosing);
+            this.mainWindow.MouseLeftButtonDown += new MouseButtonEventHandler(this.onMouseLeftClick);
+            this.mainWindow.ShowInTaskbar = false;
+            this.mainCanvas = new Canvas();
+            this.mainWindow.Content = this.mainCanvas;
+            this.targetPanel = new FlickPeerPanel();
+            this.targetPanel.Width = 320.0;
+            this.targetPanel.Height = 50.0;
+            this.targetPanel.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x80, 0, 0, 0));
+            this.mainCanvas.Children.Add(this.targetPanel);
+            Panel.SetZIndex(this.targetPanel, 0x3e8);
+            this.showAnimation = new Storyboard();
+            this.showAnimation.Completed += new EventHandler(this.onShowCompleted);
+            this.showAnimation.FillBehavior = FillBehavior.Stop;
+            DoubleAnimation doubleAnimation = new DoubleAnimation(0.0, 1.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
+            this.showAnimation.Children.Add(doubleAnimation);
+            Storyboard.SetTarget(doubleAnimation, this.mainWindow);
+            Storyboard.SetTargetProperty(doubleAnimation, new PropertyPath(UIElement.OpacityProperty));
+            DoubleAnimation doubleAnimation2 = new DoubleAnimation(-50.0, 0.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
+            this.showAnimation.Children.Add(doubleAnimation2);
+            Storyboard.SetTarget(doubleAnimation2, this.targetPanel);
+            Storyboard.SetTargetProperty(doubleAnimation2, new PropertyPath(Canvas.TopProperty));
+            this.hideAnimation = new Storyboard();
+            this.hideAnimation.Completed += new EventHandler(this.onHideCompleted);
+            this.hideAnimation.FillBehavior = FillBehavior.Stop;
+            DoubleAnimation doubleAnimation3 = new DoubleAnimation(1.0, 0.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
+            this.hideAnimation.Children.Add(doubleAnimation3);
+            Storyboard.SetTarget(doubleAnimation3, this.mainWindow);
+            Storyboard.SetTargetProperty(doubleAnimation3, new PropertyPath(UIElement.OpacityProperty));
+            DoubleAnimation doubleAnimation4 = new DoubleAnimation(0.0, -50.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
+            this.hideAnimation.Children.Add(doubleAnimation4);
+            Storyboard.SetTarget(doubleAnimation4, this.targetPanel);
+            Storyboard.SetTargetProperty(doubleAnimation4, new PropertyPath(Canvas.TopProperty));
+            this.mainWindow.ContextMenu = new System.Windows.Controls.ContextMenu();
+            MenuItem item = new MenuItem();
+            item.Header = "New Note";
+            item.Click += new RoutedEventHandler(this.onNewNoteClicked);
+            this.mainWindow.ContextMenu.Items.Add(item);
+            item = new MenuItem();
+            item.Header = "Paste";
+            item.Click += new RoutedEventHandler(this.onPasteClicked);
+            this.mainWindow.ContextMenu.Items.Add(item);
+            item = new MenuItem();
+            item.Header = "Delete All";
+            item.Click += new RoutedEventHandler(this.onDeleteAllClicked);
+            this.mainWindow.ContextMenu.Items.Add(item);
+            this.mainWindow.ContextMenu.Items.Add(new Separator());
+            item = new MenuItem();
+            item.Header = "Hide Flicktop";
+            item.Click += new RoutedEventHandler(this.onHideClicked);
+            this.mainWindow.ContextMenu.Items.Add(item);
+            try
+            {
+                string[] directories = Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "Flick"));
+                for (int i = 0; i < directories.Length; i++)
+                {
+                    FlickObject obj2 = FlickObject.LoadExisting(directories[i]);
+                    if (obj2 != null)
+                    {
+                        obj2.setupViews();
+                        this.flickObjects.Add(obj2);
+                        this.mainCanvas.Children.Add(obj2.View);
+                        obj2.onAddToFlicktop(this);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            this.hotkey = new GlobalHotkey(this.mainWindow);
+            this.hotkey.OnHotkey += new EventHandler(this.onHotkey);
+            this.hotkey.RegisterHotkey(0x4003, 0x48);
+            Server.OnPeerConnected += new Server.PeerConnected(this.onPeerConnected);
+            Server.OnPeerDisconnected += new Server.PeerDisconnected(this.onPeerDisconnected);
+            Server.OnIncomingFile += new Server.IncomingFile(this.onIncomingFile);
+        }
+
+        public void AddFile(string path)
+        {
+            path = path.Replace('/', '\\');
+            while (path.EndsWith(@"\"))
+            {
+                path = path.Substring(0, path.Length - 1);
+            }
+            string filename = path;
+            int index = path.LastIndexOf('\\');
+            if (index > 0)
+            {
+                filename = path.Substring(index + 1);
+            }
+            FlickObject fobj = FlickObject.CreateFromFilename(filename);
+            this.AddFlickObject(fobj, false);
+            fobj.copyFromFile(path);
+        }
+
+        public void AddFlickObject(FlickObject obj, bool fromExternalSource)
+        {
+            this.flickObjects.Add(obj);
+            obj.setupViews();
+            Panel.SetZIndex(obj.View, this.nextZIndex++);
+            this.mainCanvas.Children.Add(obj.View);
+            long ticks = DateTime.Now.Ticks;
+            if ((ticks - this.lastAddTime) < 0x2625a0L)
+            {
+                this.delayCount++;
+            }
+            else
+            {
+                this.delayCount = 0;
+            }
+            this.lastAddTime = ticks;
+            obj.onAddToFlicktop(this, fromExternalSource, (long)(this.delayCount * 100));
+        }
+
+        private void onClosing(object sender, CancelEventArgs args)
+        {
+            args.Cancel = true;
+            this.Hide();
+        }
+
+        protected void onDeleteAllClicked(object sender, EventArgs args)
+        {
+            long delay = 0L;
+            foreach (FlickObject obj2 in this.flickObjects)
+            {
+                if (!obj2.Locked)
+                {
+                    obj2.Delete(delay, true);
+                    delay += 100L;
+                }
+            }
+        }
+
+        private void onHideCompleted(object sender, EventArgs args)
+        {
+            this.mainWindow.Hide();
+        }
+
+        protected void onHideClicked(object sender, RoutedEventArgs args)
+        {
+            this.Hide();
+        }
+
+        private void onHotkey(object sender, EventArgs e)
+        {
+            if (this.isShown)
+            {
+                this.Hide();
+            }
+            else
+            {
+                this.Show();
+            }
+        }
+
+        protected void onIncomingFile(FlickObject obj, FlickPeer fromPeer)
+        {
+            this.Show();
+            this.targetPanel.setSelectedPeer(fromPeer);
+            this.AddFlickObject(obj, true);
+            ScreenSaverUtils.KillScreenSaver();
+        }
+
+        private void onKeyDown(object sender, System.Windows.Input.KeyEventArgs args)
+        {
+            if (args.Key == System.Windows.Input.Key.Escape)
+            {
+                this.Hide();
+                args.Handled = true;
+            }
+        }
+
+        private void onMouseLeftClick(object sender, MouseButtonEventArgs args)
+        {
+            this.Hide();
+        }
+
+        protected void onNewNoteClicked(object sender, RoutedEventArgs args)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "Text.txt");
+            File.WriteAllText(path, "");
+            this.AddFile(path);
+            GoogleAnalytics.SendEvent("buttons", "add_note", "Add note button", 1);
+        }
+
+        protected void onPasteClicked(object sender, RoutedEventArgs args)
+        {
+            this.Paste();
+        }
+
+        protected void onPeerConnected(FlickPeer peer)
+        {
+            this.targetPanel.Add(peer);
+        }
+
+        protected void onPeerDisconnected(FlickPeer peer)
+        {
+            this.targetPanel.Remove(peer);
+        }
+
+        public void onRemoveFlickObject(FlickObject fobj)
+        {
+            this.mainCanvas.Children.Remove(fobj.View);
+            this.flickObjects.Remove(fobj);
+            if (this.flickObjects.Count == 0)
+            {
+                this.Hide();
+                try
+                {
+                    Directory.Delete(Path.Combine(Path.GetTempPath(), "Flick"), true);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        private void onShowCompleted(object sender, EventArgs args)
+        {
+            this.mainWindow.Opacity = 1.0;
+        }
+
+        public void Paste()
+        {
+            if (System.Windows.Clipboard.ContainsFileDropList())
+            {
+                foreach (string str in System.Windows.Clipboard.GetFileDropList())
+                {
+                    this.AddFile(str);
+                }
+            }
+            else if (System.Windows.Clipboard.ContainsImage())
+            {
+                BitmapSource image = System.Windows.Clipboard.GetImage();
+                string path = Path.Combine(Path.GetTempPath(), "Image.png");
+                FileStream stream = new FileStream(path, FileMode.Create);
+                PngBitmapEncoder encoder = new PngBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(image));
+                encoder.Save(stream);
+                stream.Close();
+                this.AddFile(path);
+            }
+            else if (System.Windows.Clipboard.ContainsText())
+            {
+                string path = Path.Combine(Path.GetTempPath(), "Text.txt");
+                File.WriteAllText(path, System.Windows.Clipboard.GetText());
+                this.AddFile(path);
+            }
+            GoogleAnalytics.SendEvent("data", "paste", "Paste", 1);
+        }
+
+        public void Show()
+        {
+            this.Show(this.lastScreen);
+        }
+
+        public void Show(int screen)
+        {
+            if (!this.isShown)
+            {
+                this.isShown = true;
+                this.mainWindow.Opacity = 0.0;
+                this.mainWindow.Show();
+                this.mainWindow.Left = System.Windows.Forms.Screen.AllScreens[screen].Bounds.Left;
+                this.mainWindow.Top = System.Windows.Forms.Screen.AllScreens[screen].Bounds.Top;
+                this.mainWindow.Width = System.Windows.Forms.Screen.AllScreens[screen].Bounds.Width;
+                this.mainWindow.Height = System.Windows.Forms.Screen.AllScreens[screen].Bounds.Height;
+                this.mainCanvas.Width = this.mainWindow.ActualWidth;
+                this.mainCanvas.Height = this.mainWindow.ActualHeight;
+                this.targetPanel.Width = this.mainCanvas.Width;
+                this.lastScreen = screen;
+                this.showAnimation.Begin();
+                this.targetPanel.layout();
+                foreach (FlickObject obj2 in this.flickObjects)
+                {
+                    obj2.checkPosition();
+                }
+                GoogleAnalytics.SendScreenView("Main Screen");
+            }
+        }
+
+        public void Hide()
+        {
+            if (this.isShown)
+            {
+                this.isShown = false;
+                this.hideAnimation.Begin();
+            }
+        }
+    }
+}

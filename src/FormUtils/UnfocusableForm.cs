@@ -1,0 +1,46 @@
+using System.Windows.Forms;
+using System.Drawing;
+
+namespace FormUtils
+{
+    class UnfocusableForm : Form
+    {
+
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                CreateParams p = base.CreateParams;
+                p.ExStyle = p.ExStyle | 134217728; // This is the WS_EX_NOACTIVATE style constant
+                return p;
+            }
+        }
+
+    }
+
+    public class TransparentForm : Form
+    {
+
+        public TransparentForm()
+            : base()
+        {
+            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
+        }
+
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                const int WS_EX_LAYERED = 0x00080000;
+                CreateParams cp = base.CreateParams;
+                cp.ExStyle = cp.ExStyle | WS_EX_LAYERED;
+                return cp;
+            }
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            e.Graphics.Clear(System.Drawing.Color.Transparent);
+        }
+    }
+}
