@@ -404,7 +404,7 @@ namespace Flick
 			// Send packet
 			JsonObject obj2 = new JsonObject();
 			obj2.Add("f", Server.Name);
-			obj2.Add("id", obj.ID);
+			obj2.Add("id", obj.Id);
 			obj2.Add("sid", "");
 			obj2.Add("w", obj.View.Width);
 			obj2.Add("ra", obj.Ratio);

@@ -3,7 +3,7 @@ using System.Drawing;
 
 namespace FormUtils
 {
-    class UnfocusableForm : Form
+    class UnfocusableForm : TransparentForm
     {
 
         protected override CreateParams CreateParams
