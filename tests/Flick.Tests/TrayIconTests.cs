@@ -1,0 +1,50 @@
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Flick.Tests
+{
+	public class TrayIconTests
+	{
+		private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+
+		private static string[] helpTexts(TrayIcon trayIcon)
+		{
+			return trayIcon.icon.ContextMenu.MenuItems[6].MenuItems.Cast<MenuItem>().Select(item => item.Text).ToArray();
+		}
+
+		[Fact]
+		public void HelpListsTheProblemsThatAreAdded()
+		{
+			Registry.CurrentUser.CreateSubKey(RunKey).Close();
+			TrayIcon trayIcon = new TrayIcon();
+
+			Assert.Equal(new[] { "No problems detected", "-", "Feedback and Suggestions" }, helpTexts(trayIcon));
+			MenuItem item = trayIcon.addHelpItem("(!) No network access");
+			Assert.Equal(new[] { "(!) No network access", "-", "Feedback and Suggestions" }, helpTexts(trayIcon));
+			trayIcon.removeHelpItem(item);
+			Assert.Equal(new[] { "No problems detected", "-", "Feedback and Suggestions" }, helpTexts(trayIcon));
+		}
+
+		[Fact]
+		public void LaunchOnStartupTogglesTheRunValue()
+		{
+			RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKey);
+			key.DeleteValue("Flick", false);
+			TrayIcon trayIcon = new TrayIcon();
+			MenuItem launchOnStartup = trayIcon.icon.ContextMenu.MenuItems[4];
+			Assert.False(launchOnStartup.Checked);
+
+			launchOnStartup.PerformClick();
+			string exe = new System.Uri(Assembly.GetEntryAssembly().CodeBase).LocalPath;
+			Assert.Equal("\"" + exe + "\"", key.GetValue("Flick"));
+			Assert.True(launchOnStartup.Checked);
+
+			launchOnStartup.PerformClick();
+			Assert.Null(key.GetValue("Flick"));
+			Assert.False(launchOnStartup.Checked);
+		}
+	}
+}
