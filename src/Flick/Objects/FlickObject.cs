@@ -172,7 +172,8 @@ namespace Flick.Objects {
 
         /// <summary>
         /// Writes the metadata, with the width as "flick.width", the place on the board and the lock
-        /// to the state file. A deleted item is not saved again.
+        /// to the state file. The place is the one set, which a running animation does not change
+        /// until it ends. A deleted item is not saved again.
         /// </summary>
         protected void save() {
             if (deleted) {
@@ -186,8 +187,8 @@ namespace Flick.Objects {
             }
             JsonObject state = new JsonObject();
             state.Add("filename", Filename);
-            state.Add("left", Canvas.GetLeft(View));
-            state.Add("top", Canvas.GetTop(View));
+            state.Add("left", View.ReadLocalValue(Canvas.LeftProperty));
+            state.Add("top", View.ReadLocalValue(Canvas.TopProperty));
             state.Add("locked", Locked);
             state.Add("metadata", meta);
 
