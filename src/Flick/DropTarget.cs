@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -14,8 +12,6 @@ namespace Flick
 		// Height of the strip in pixels
 		private const int StripHeight = 3;
 		
-		private static List<DropStrip> strips = new List<DropStrip>();
-		
 		// Events
 		public delegate void FileDrop(string path);
 		public static event FileDrop OnFileDrop;
@@ -28,7 +24,6 @@ namespace Flick
 				DropStrip strip = new DropStrip();
 				strip.Bounds = new Rectangle(screen.Bounds.Left, screen.Bounds.Top, screen.Bounds.Width, StripHeight);
 				strip.Show();
-				strips.Add(strip);
 			}
 		}
 		
