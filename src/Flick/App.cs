@@ -417,7 +417,7 @@ namespace Flick
 				string body = "\n\nTechnical Details:\n - Device: PC\n - OS: " + TrayIcon.GetOSFriendlyName() + "\n - App: " + Assembly.GetEntryAssembly().GetName().Name + " " + FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion + "\n\nError Log:\n\n" + crashMessage;
 				string to = "Support Team <support@vendor.example>";
 				string subject = "Crash Report - Flick";
-				Process.Start("mailto://" + Uri.EscapeDataString(to) + "?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(body));
+				Process.Start("mailto:" + Uri.EscapeDataString(to) + "?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(body));
 				File.Delete(crashLog);
 				trayIcon.removeHelpItem(this.crashMenuItem);
 				this.crashMenuItem = null;
@@ -436,9 +436,16 @@ namespace Flick
 			NetworkMonitor.Start();
 		}
 		
-		// Network changed (called on a background thread)
+		// Network changed (called on a background thread, handled on the main thread)
 		private void onNetworkChanged(System.Net.NetworkInformation.NetworkInterface intf)
 		{
+			// The menu items and the field are changed on the main thread only
+			if (!Application.Current.Dispatcher.CheckAccess())
+			{
+				Application.Current.Dispatcher.BeginInvoke(new NetworkMonitor.InterfaceChanged(this.onNetworkChanged), intf);
+				return;
+			}
+			
 			// Does the computer have network access?
 			if (NetworkMonitor.HasNetworkAccess() && this.networkDownMenu != null)
 			{

@@ -156,7 +156,16 @@ namespace Flick
 		{
 			// Get bytes received from socket
 			SocketError socketError;
-			int bytesReceived = sock.EndReceive(res, out socketError);
+			int bytesReceived;
+			try
+			{
+				bytesReceived = sock.EndReceive(res, out socketError);
+			}
+			catch (Exception)
+			{
+				// The socket has been closed while receiving
+				return;
+			}
 			
 			// If there's an error, close the socket
 			if (bytesReceived <= 0 || socketError != SocketError.Success)
@@ -188,7 +197,10 @@ namespace Flick
 						catch (Exception)
 						{
 							// Error parsing - Close the socket
-							sock.Close();
+							if (sock != null)
+							{
+								sock.Close();
+							}
 							_socketClosed();
 							return;
 						}
@@ -262,7 +274,7 @@ namespace Flick
 				FlickObject obj = FlickObject.CreateFromFilenameAndID(filename, id);
 				foreach (KeyValuePair<string, object> pair in packet)
 				{
-					obj.SetMetadata(pair.Key, pair.Value.ToString());
+					obj.SetMetadata(pair.Key, Convert.ToString(pair.Value));
 				}
 				
 				// Create the object on the Flicktop
@@ -292,7 +304,16 @@ namespace Flick
 				{
 					// Read up to buffer size bytes
 					int bufferSize = (int)Math.Min(ReceiveBytesTotal - ReceiveBytesProgress, buffer.Length);
-					int rcvBytes = sock.Receive(buffer, 0, bufferSize, SocketFlags.None);
+					int rcvBytes;
+					try
+					{
+						rcvBytes = sock.Receive(buffer, 0, bufferSize, SocketFlags.None);
+					}
+					catch (Exception)
+					{
+						// The connection was lost or closed
+						rcvBytes = 0;
+					}
 					if (rcvBytes <= 0)
 					{
 						// Error: Not enough data
@@ -430,6 +451,7 @@ namespace Flick
 		
 		private void _sendObject(object state)
 		{
+			FileStream inStream = null;
 			try
 			{
 				// Update the status
@@ -440,7 +462,7 @@ namespace Flick
 				}
 				
 				// Load the file
-				FileStream inStream = File.OpenRead(this.sendingObject.GetDataFile());
+				inStream = File.OpenRead(this.sendingObject.GetDataFile());
 				
 				// Send the data
 				byte[] buffer = new byte[0x020000];
@@ -499,6 +521,10 @@ namespace Flick
 			}
 			catch (Exception)
 			{
+				if (inStream != null)
+				{
+					inStream.Close();
+				}
 				if (this.onSendFailed != null)
 				{
 					Application.Current.Dispatcher.Invoke(this.onSendFailed, new object[] { this.sendingObject, this });

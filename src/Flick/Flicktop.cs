@@ -305,8 +305,8 @@ namespace Flick
                 this.mainWindow.Top = System.Windows.Forms.Screen.AllScreens[screen].Bounds.Top;
                 this.mainWindow.Width = System.Windows.Forms.Screen.AllScreens[screen].Bounds.Width;
                 this.mainWindow.Height = System.Windows.Forms.Screen.AllScreens[screen].Bounds.Height;
-                this.mainCanvas.Width = this.mainWindow.ActualWidth;
-                this.mainCanvas.Height = this.mainWindow.ActualHeight;
+                this.mainCanvas.Width = this.mainWindow.Width;
+                this.mainCanvas.Height = this.mainWindow.Height;
                 this.targetPanel.Width = this.mainCanvas.Width;
                 this.lastScreen = screen;
                 this.showAnimation.Begin();

@@ -78,6 +78,7 @@ namespace Flick
                     break;
                 }
             }
+            key.Close();
             this.launchStartupMenuItem.Checked = flag;
         }
 
@@ -105,7 +106,7 @@ namespace Flick
                         + FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion + "\n";
                 string email = "welmetec apps <info@welmetecapps.example>";
                 string subject = "Feedback & Suggestions - Flick";
-                Process.Start("mailto://" + Uri.EscapeDataString(email) + "?subject=" + Uri.EscapeDataString(subject)
+                Process.Start("mailto:" + Uri.EscapeDataString(email) + "?subject=" + Uri.EscapeDataString(subject)
                     + "&body=" + Uri.EscapeDataString(body));
             }
             catch (Exception)
@@ -138,6 +139,7 @@ namespace Flick
                 key.SetValue("Flick", "\"" + localPath + "\"");
                 this.launchStartupMenuItem.Checked = true;
             }
+            key.Close();
         }
 
         private void onPaste(object sender, EventArgs args)

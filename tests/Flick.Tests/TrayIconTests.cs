@@ -15,6 +15,16 @@ namespace Flick.Tests
 			return trayIcon.icon.ContextMenu.MenuItems[6].MenuItems.Cast<MenuItem>().Select(item => item.Text).ToArray();
 		}
 
+		// Reads the value through a key of its own: under Mono, a key no longer sees the values
+		// once another key of the same path has been closed
+		private static object runValue()
+		{
+			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKey))
+			{
+				return key.GetValue("Flick");
+			}
+		}
+
 		[Fact]
 		public void HelpListsTheProblemsThatAreAdded()
 		{
@@ -31,19 +41,21 @@ namespace Flick.Tests
 		[Fact]
 		public void LaunchOnStartupTogglesTheRunValue()
 		{
-			RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKey);
-			key.DeleteValue("Flick", false);
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKey))
+			{
+				key.DeleteValue("Flick", false);
+			}
 			TrayIcon trayIcon = new TrayIcon();
 			MenuItem launchOnStartup = trayIcon.icon.ContextMenu.MenuItems[4];
 			Assert.False(launchOnStartup.Checked);
 
 			launchOnStartup.PerformClick();
 			string exe = new System.Uri(Assembly.GetEntryAssembly().CodeBase).LocalPath;
-			Assert.Equal("\"" + exe + "\"", key.GetValue("Flick"));
+			Assert.Equal("\"" + exe + "\"", runValue());
 			Assert.True(launchOnStartup.Checked);
 
 			launchOnStartup.PerformClick();
-			Assert.Null(key.GetValue("Flick"));
+			Assert.Null(runValue());
 			Assert.False(launchOnStartup.Checked);
 		}
 	}

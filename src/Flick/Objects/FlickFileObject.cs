@@ -68,13 +68,11 @@ namespace Flick.Objects {
 
             // The name is lowercased so that endings match regardless of case, for example
             // "Report.PDF" becomes "report.pdf" and gets the text icon. The groups are tested in
-            // order and the first matching ending wins.
+            // order and the first matching ending wins, so archives come after the zipped documents.
             string fname = Filename.ToLower();
             if (fname.EndsWith(".jpg") || fname.EndsWith(".gif") || fname.EndsWith(".png") ||
                 fname.EndsWith(".jpeg") || fname.EndsWith(".tiff") || fname.EndsWith(".bmp") || fname.EndsWith(".gif")) {
                 icon.Source = getBitmap("DocumentImage.png");
-            } else if (fname.EndsWith(".zip") || fname.EndsWith(".7z") || fname.EndsWith(".rar") || fname.EndsWith(".gz") || fname.EndsWith(".tar")) {
-                icon.Source = getBitmap("DocumentArchive.png");
             } else if (fname.EndsWith(".mp3") || fname.EndsWith(".mpa") || fname.EndsWith(".m4a") || fname.EndsWith(".flac") || fname.EndsWith(".wav") || fname.EndsWith(".ogg")) {
                 icon.Source = getBitmap("DocumentAudio.png");
             } else if (fname.EndsWith(".keynote") || fname.EndsWith(".keynote.zip") || fname.EndsWith(".ppt") ||
@@ -89,6 +87,8 @@ namespace Flick.Objects {
             } else if (fname.EndsWith(".pdf") || fname.EndsWith(".txt") || fname.EndsWith(".rtf") || fname.EndsWith(".rtfd") ||
                 fname.EndsWith(".pages") || fname.EndsWith(".pages.zip") || fname.EndsWith(".doc") || fname.EndsWith(".docx") || fname.EndsWith(".docm") || fname.EndsWith(".dot")) {
                 icon.Source = getBitmap("DocumentText.png");
+            } else if (fname.EndsWith(".zip") || fname.EndsWith(".7z") || fname.EndsWith(".rar") || fname.EndsWith(".gz") || fname.EndsWith(".tar")) {
+                icon.Source = getBitmap("DocumentArchive.png");
             } else {
                 icon.Source = getBitmap("DocumentGeneric.png");
             }

@@ -147,14 +147,16 @@ namespace Flick.Objects {
         }
 
         /// <summary>
-        /// Rewrites the whole data file with the current text, then refreshes the Open URL items.
+        /// Rewrites the whole data file with the current text, then refreshes the Open URL items. A
+        /// failed write is shown to the user.
         /// </summary>
         private void _saveText(object sender, EventArgs e) {
             try {
                 File.WriteAllText(GetDataFile(), textBox.Text);
-                checkURL();
             } catch (Exception exc) {
+                MessageBox.Show(Window.GetWindow(View), "\"" + Filename + "\" could not be saved. " + exc.Message, "Saving failed", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
+            checkURL();
         }
 
         protected void checkURL() {

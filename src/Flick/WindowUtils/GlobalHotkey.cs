@@ -28,8 +28,9 @@ namespace Flick.WindowUtils {
         }
 
         public void RegisterHotkey(int modifiers, int vkKeyCode) {
-            // The object's own hash code serves as the hotkey id.
-            Win32.RegisterHotKey(win.Handle, GetHashCode(), modifiers, vkKeyCode);
+            // The object's own hash code, kept within the ids that an application may use
+            // (0x0000 to 0xBFFF), serves as the hotkey id.
+            Win32.RegisterHotKey(win.Handle, GetHashCode() & 0xBFFF, modifiers, vkKeyCode);
         }
     }
 }

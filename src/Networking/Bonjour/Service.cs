@@ -58,7 +58,7 @@ namespace Networking.Bonjour
         {
             var txtRecord = TxtRecord.GetBytes();
             var port = (ushort)IPAddress.HostToNetworkOrder((short)Port);
-            var err = Native.DNSServiceRegister(out publishIntPtr, Native.ServiceFlags.Add, 0, this.ServiceName, this.ServiceType, null, null, port, (ushort)txtRecord.Length, txtRecord, registerReplyCallback, new System.IntPtr(0));
+            var err = Native.DNSServiceRegister(out publishIntPtr, Native.ServiceFlags.Add, this.ServiceInterfaceIndex, this.ServiceName, this.ServiceType, this.ServiceDomain, null, port, (ushort)txtRecord.Length, txtRecord, registerReplyCallback, new System.IntPtr(0));
 
             if (err != Native.ServiceError.NoError)
             {

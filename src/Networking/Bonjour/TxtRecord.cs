@@ -24,6 +24,7 @@ namespace Networking.Bonjour
             }
 
             Native.TXTRecordDeallocate(this.handle);
+            Marshal.FreeHGlobal(this.handle);
             this.handle = System.IntPtr.Zero;
         }
 
@@ -33,9 +34,9 @@ namespace Networking.Bonjour
             {
                 key += '\0';
             }
-            if (value.Length > 127)
+            while (encoding.GetByteCount(value) > 127)
             {
-                value = value.Substring(0, 127);
+                value = value.Substring(0, value.Length - 1);
             }
 
             var keyBytes = encoding.GetBytes(key);
