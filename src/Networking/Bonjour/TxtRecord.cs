@@ -34,6 +34,10 @@ namespace Networking.Bonjour
             {
                 key += '\0';
             }
+            if (value.Length > 127)
+            {
+                value = value.Substring(0, 127);
+            }
             while (encoding.GetByteCount(value) > 127)
             {
                 value = value.Substring(0, value.Length - 1);
