@@ -16,6 +16,13 @@ namespace Networking.Bonjour
             Native.TXTRecordCreate(this.handle, 0, System.IntPtr.Zero);
         }
 
+        // A record that nothing disposes, such as that of each service found while browsing, is
+        // released once it is no longer used
+        ~TxtRecord()
+        {
+            Dispose();
+        }
+
         public void Dispose()
         {
             if (this.handle == System.IntPtr.Zero)
