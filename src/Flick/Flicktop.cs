@@ -15,11 +15,11 @@ namespace Flick
 
     public class Flicktop
     {
-        private System.Windows.Window mainWindow;
-        public System.Windows.Controls.Canvas mainCanvas;
+        private Window mainWindow;
+        public Canvas mainCanvas;
         public FlickPeerPanel targetPanel;
-        private System.Windows.Media.Animation.Storyboard showAnimation;
-        private System.Windows.Media.Animation.Storyboard hideAnimation;
+        private Storyboard showAnimation;
+        private Storyboard hideAnimation;
         public List<FlickObject> flickObjects = new List<FlickObject>();
         private int lastScreen;
         public int nextZIndex = 1;
@@ -31,76 +31,76 @@ namespace Flick
         public Flicktop()
         {
             this.lastAddTime = DateTime.Now.Ticks;
-            this.mainWindow = new System.Windows.Window();
+            this.mainWindow = new Window();
             this.mainWindow.AllowsTransparency = true;
-            this.mainWindow.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(100, 50, 50, 50));
+            this.mainWindow.Background = new SolidColorBrush(Color.FromArgb(100, 50, 50, 50));
             this.mainWindow.Opacity = 0.0;
             this.mainWindow.WindowStyle = WindowStyle.None;
             this.mainWindow.Topmost = true;
-            this.mainWindow.KeyDown += new System.Windows.Input.KeyEventHandler(this.onKeyDown);
-            this.mainWindow.Closing += new CancelEventHandler(this.onClosing);
-            this.mainWindow.MouseLeftButtonDown += new MouseButtonEventHandler(this.onMouseLeftClick);
+            this.mainWindow.KeyDown += this.onKeyDown;
+            this.mainWindow.Closing += this.onClosing;
+            this.mainWindow.MouseLeftButtonDown += this.onMouseLeftClick;
             this.mainWindow.ShowInTaskbar = false;
             this.mainCanvas = new Canvas();
             this.mainWindow.Content = this.mainCanvas;
             this.targetPanel = new FlickPeerPanel();
             this.targetPanel.Width = 320.0;
             this.targetPanel.Height = 50.0;
-            this.targetPanel.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x80, 0, 0, 0));
+            this.targetPanel.Background = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0));
             this.mainCanvas.Children.Add(this.targetPanel);
-            Panel.SetZIndex(this.targetPanel, 0x3e8);
+            Panel.SetZIndex(this.targetPanel, 1000);
             this.showAnimation = new Storyboard();
-            this.showAnimation.Completed += new EventHandler(this.onShowCompleted);
+            this.showAnimation.Completed += this.onShowCompleted;
             this.showAnimation.FillBehavior = FillBehavior.Stop;
-            DoubleAnimation doubleAnimation = new DoubleAnimation(0.0, 1.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
-            this.showAnimation.Children.Add(doubleAnimation);
-            Storyboard.SetTarget(doubleAnimation, this.mainWindow);
-            Storyboard.SetTargetProperty(doubleAnimation, new PropertyPath(UIElement.OpacityProperty));
-            DoubleAnimation doubleAnimation2 = new DoubleAnimation(-50.0, 0.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
-            this.showAnimation.Children.Add(doubleAnimation2);
-            Storyboard.SetTarget(doubleAnimation2, this.targetPanel);
-            Storyboard.SetTargetProperty(doubleAnimation2, new PropertyPath(Canvas.TopProperty));
+            DoubleAnimation showWindowAnimation = new DoubleAnimation(0.0, 1.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
+            this.showAnimation.Children.Add(showWindowAnimation);
+            Storyboard.SetTarget(showWindowAnimation, this.mainWindow);
+            Storyboard.SetTargetProperty(showWindowAnimation, new PropertyPath(UIElement.OpacityProperty));
+            DoubleAnimation showPanelAnimation = new DoubleAnimation(-50.0, 0.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
+            this.showAnimation.Children.Add(showPanelAnimation);
+            Storyboard.SetTarget(showPanelAnimation, this.targetPanel);
+            Storyboard.SetTargetProperty(showPanelAnimation, new PropertyPath(Canvas.TopProperty));
             this.hideAnimation = new Storyboard();
-            this.hideAnimation.Completed += new EventHandler(this.onHideCompleted);
+            this.hideAnimation.Completed += this.onHideCompleted;
             this.hideAnimation.FillBehavior = FillBehavior.Stop;
-            DoubleAnimation doubleAnimation3 = new DoubleAnimation(1.0, 0.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
-            this.hideAnimation.Children.Add(doubleAnimation3);
-            Storyboard.SetTarget(doubleAnimation3, this.mainWindow);
-            Storyboard.SetTargetProperty(doubleAnimation3, new PropertyPath(UIElement.OpacityProperty));
-            DoubleAnimation doubleAnimation4 = new DoubleAnimation(0.0, -50.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
-            this.hideAnimation.Children.Add(doubleAnimation4);
-            Storyboard.SetTarget(doubleAnimation4, this.targetPanel);
-            Storyboard.SetTargetProperty(doubleAnimation4, new PropertyPath(Canvas.TopProperty));
-            this.mainWindow.ContextMenu = new System.Windows.Controls.ContextMenu();
+            DoubleAnimation hideWindowAnimation = new DoubleAnimation(1.0, 0.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
+            this.hideAnimation.Children.Add(hideWindowAnimation);
+            Storyboard.SetTarget(hideWindowAnimation, this.mainWindow);
+            Storyboard.SetTargetProperty(hideWindowAnimation, new PropertyPath(UIElement.OpacityProperty));
+            DoubleAnimation hidePanelAnimation = new DoubleAnimation(0.0, -50.0, new Duration(TimeSpan.FromMilliseconds(150.0)));
+            this.hideAnimation.Children.Add(hidePanelAnimation);
+            Storyboard.SetTarget(hidePanelAnimation, this.targetPanel);
+            Storyboard.SetTargetProperty(hidePanelAnimation, new PropertyPath(Canvas.TopProperty));
+            this.mainWindow.ContextMenu = new ContextMenu();
             MenuItem item = new MenuItem();
             item.Header = "New Note";
-            item.Click += new RoutedEventHandler(this.onNewNoteClicked);
+            item.Click += this.onNewNoteClicked;
             this.mainWindow.ContextMenu.Items.Add(item);
             item = new MenuItem();
             item.Header = "Paste";
-            item.Click += new RoutedEventHandler(this.onPasteClicked);
+            item.Click += this.onPasteClicked;
             this.mainWindow.ContextMenu.Items.Add(item);
             item = new MenuItem();
             item.Header = "Delete All";
-            item.Click += new RoutedEventHandler(this.onDeleteAllClicked);
+            item.Click += this.onDeleteAllClicked;
             this.mainWindow.ContextMenu.Items.Add(item);
             this.mainWindow.ContextMenu.Items.Add(new Separator());
             item = new MenuItem();
             item.Header = "Hide Flicktop";
-            item.Click += new RoutedEventHandler(this.onHideClicked);
+            item.Click += this.onHideClicked;
             this.mainWindow.ContextMenu.Items.Add(item);
             try
             {
                 string[] directories = Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "Flick"));
                 for (int i = 0; i < directories.Length; i++)
                 {
-                    FlickObject obj2 = FlickObject.LoadExisting(directories[i]);
-                    if (obj2 != null)
+                    FlickObject obj = FlickObject.LoadExisting(directories[i]);
+                    if (obj != null)
                     {
-                        obj2.setupViews();
-                        this.flickObjects.Add(obj2);
-                        this.mainCanvas.Children.Add(obj2.View);
-                        obj2.onAddToFlicktop(this);
+                        obj.setupViews();
+                        this.flickObjects.Add(obj);
+                        this.mainCanvas.Children.Add(obj.View);
+                        obj.onAddToFlicktop(this);
                     }
                 }
             }
@@ -108,11 +108,11 @@ namespace Flick
             {
             }
             this.hotkey = new GlobalHotkey(this.mainWindow);
-            this.hotkey.OnHotkey += new EventHandler(this.onHotkey);
-            this.hotkey.RegisterHotkey(0x4003, 0x48);
-            Server.OnPeerConnected += new Server.PeerConnected(this.onPeerConnected);
-            Server.OnPeerDisconnected += new Server.PeerDisconnected(this.onPeerDisconnected);
-            Server.OnIncomingFile += new Server.IncomingFile(this.onIncomingFile);
+            this.hotkey.OnHotkey += this.onHotkey;
+            this.hotkey.RegisterHotkey(0x4003, KeyInterop.VirtualKeyFromKey(Key.H));
+            Server.OnPeerConnected += this.onPeerConnected;
+            Server.OnPeerDisconnected += this.onPeerDisconnected;
+            Server.OnIncomingFile += this.onIncomingFile;
         }
 
         public void AddFile(string path)
@@ -140,7 +140,7 @@ namespace Flick
             Panel.SetZIndex(obj.View, this.nextZIndex++);
             this.mainCanvas.Children.Add(obj.View);
             long ticks = DateTime.Now.Ticks;
-            if ((ticks - this.lastAddTime) < 0x2625a0L)
+            if ((ticks - this.lastAddTime) < 250 * TimeSpan.TicksPerMillisecond)
             {
                 this.delayCount++;
             }
@@ -149,7 +149,7 @@ namespace Flick
                 this.delayCount = 0;
             }
             this.lastAddTime = ticks;
-            obj.onAddToFlicktop(this, fromExternalSource, (long)(this.delayCount * 100));
+            obj.onAddToFlicktop(this, fromExternalSource, this.delayCount * 100);
         }
 
         private void onClosing(object sender, CancelEventArgs args)
@@ -161,11 +161,11 @@ namespace Flick
         protected void onDeleteAllClicked(object sender, EventArgs args)
         {
             long delay = 0L;
-            foreach (FlickObject obj2 in this.flickObjects)
+            foreach (FlickObject obj in this.flickObjects)
             {
-                if (!obj2.Locked)
+                if (!obj.Locked)
                 {
-                    obj2.Delete(delay, true);
+                    obj.Delete(delay, true);
                     delay += 100L;
                 }
             }
@@ -201,9 +201,9 @@ namespace Flick
             ScreenSaverUtils.KillScreenSaver();
         }
 
-        private void onKeyDown(object sender, System.Windows.Input.KeyEventArgs args)
+        private void onKeyDown(object sender, KeyEventArgs args)
         {
-            if (args.Key == System.Windows.Input.Key.Escape)
+            if (args.Key == Key.Escape)
             {
                 this.Hide();
                 args.Handled = true;
@@ -262,16 +262,16 @@ namespace Flick
 
         public void Paste()
         {
-            if (System.Windows.Clipboard.ContainsFileDropList())
+            if (Clipboard.ContainsFileDropList())
             {
-                foreach (string str in System.Windows.Clipboard.GetFileDropList())
+                foreach (string str in Clipboard.GetFileDropList())
                 {
                     this.AddFile(str);
                 }
             }
-            else if (System.Windows.Clipboard.ContainsImage())
+            else if (Clipboard.ContainsImage())
             {
-                BitmapSource image = System.Windows.Clipboard.GetImage();
+                BitmapSource image = Clipboard.GetImage();
                 string path = Path.Combine(Path.GetTempPath(), "Image.png");
                 FileStream stream = new FileStream(path, FileMode.Create);
                 PngBitmapEncoder encoder = new PngBitmapEncoder();
@@ -280,10 +280,10 @@ namespace Flick
                 stream.Close();
                 this.AddFile(path);
             }
-            else if (System.Windows.Clipboard.ContainsText())
+            else if (Clipboard.ContainsText())
             {
                 string path = Path.Combine(Path.GetTempPath(), "Text.txt");
-                File.WriteAllText(path, System.Windows.Clipboard.GetText());
+                File.WriteAllText(path, Clipboard.GetText());
                 this.AddFile(path);
             }
             GoogleAnalytics.SendEvent("data", "paste", "Paste", 1);
@@ -311,9 +311,9 @@ namespace Flick
                 this.lastScreen = screen;
                 this.showAnimation.Begin();
                 this.targetPanel.layout();
-                foreach (FlickObject obj2 in this.flickObjects)
+                foreach (FlickObject obj in this.flickObjects)
                 {
-                    obj2.checkPosition();
+                    obj.checkPosition();
                 }
                 GoogleAnalytics.SendScreenView("Main Screen");
             }
