@@ -13,7 +13,7 @@ namespace Flick
     {
         protected MenuItem launchStartupMenuItem;
         public NotifyIcon icon;
-        private List<System.Windows.Forms.MenuItem> helpItems = new List<System.Windows.Forms.MenuItem>();
+        private List<MenuItem> helpItems = new List<MenuItem>();
         protected MenuItem troubleshootMenu;
 
         public event EventHandler OnAbout;
@@ -28,13 +28,13 @@ namespace Flick
         {
             this.icon = new NotifyIcon();
             this.icon.Icon = new System.Drawing.Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Flick.Flick.ico"));
-            this.icon.MouseClick += new System.Windows.Forms.MouseEventHandler(this.onClick);
+            this.icon.MouseClick += this.onClick;
             MenuItem[] menuItemArray = new MenuItem[] { new MenuItem("Show Flicktop (Ctrl+Alt+H)"), new MenuItem("-"), new MenuItem("Paste"), new MenuItem("-"), new MenuItem("Launch on Startup"), new MenuItem("About"), new MenuItem("Help"), new MenuItem("Quit") };
-            menuItemArray[0].Click += new EventHandler(this.onShowFlicktop);
-            menuItemArray[2].Click += new EventHandler(this.onPaste);
-            menuItemArray[4].Click += new EventHandler(this.onLaunchStartup);
-            menuItemArray[5].Click += new EventHandler(this.onAbout);
-            menuItemArray[7].Click += new EventHandler(this.onQuit);
+            menuItemArray[0].Click += this.onShowFlicktop;
+            menuItemArray[2].Click += this.onPaste;
+            menuItemArray[4].Click += this.onLaunchStartup;
+            menuItemArray[5].Click += this.onAbout;
+            menuItemArray[7].Click += this.onQuit;
             this.troubleshootMenu = menuItemArray[6];
             this.layoutHelpMenu();
             this.launchStartupMenuItem = menuItemArray[4];
@@ -57,7 +57,7 @@ namespace Flick
             }
             catch (Exception)
             {
-                return System.Environment.OSVersion.ToString();
+                return Environment.OSVersion.ToString();
             }
         }
 
@@ -69,17 +69,17 @@ namespace Flick
         private void checkStartup()
         {
             RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
-            bool flag = false;
-            foreach (string str in key.GetValueNames())
+            bool isRegistered = false;
+            foreach (string name in key.GetValueNames())
             {
-                if (str.Equals("Flick"))
+                if (name.Equals("Flick"))
                 {
-                    flag = true;
+                    isRegistered = true;
                     break;
                 }
             }
             key.Close();
-            this.launchStartupMenuItem.Checked = flag;
+            this.launchStartupMenuItem.Checked = isRegistered;
         }
 
         private void onAbout(object sender, EventArgs args)
@@ -119,16 +119,16 @@ namespace Flick
         private void onLaunchStartup(object sender, EventArgs args)
         {
             RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-            bool flag = false;
-            foreach (string str in key.GetValueNames())
+            bool isRegistered = false;
+            foreach (string name in key.GetValueNames())
             {
-                if (str.Equals("Flick"))
+                if (name.Equals("Flick"))
                 {
-                    flag = true;
+                    isRegistered = true;
                     break;
                 }
             }
-            if (flag)
+            if (isRegistered)
             {
                 key.DeleteValue("Flick");
                 this.launchStartupMenuItem.Checked = false;
@@ -162,30 +162,30 @@ namespace Flick
             List<MenuItem> list = new List<MenuItem>(this.helpItems);
             if (this.helpItems.Count == 0)
             {
-                MenuItem item = new MenuItem("No problems detected");
-                item.Enabled = false;
-                list.Add(item);
+                MenuItem noProblemsItem = new MenuItem("No problems detected");
+                noProblemsItem.Enabled = false;
+                list.Add(noProblemsItem);
             }
-            MenuItem item2 = new MenuItem("-");
-            list.Add(item2);
-            item2 = new MenuItem("Feedback and Suggestions");
-            item2.Click += new System.EventHandler(this.onFeedbackClick);
-            list.Add(item2);
+            MenuItem item = new MenuItem("-");
+            list.Add(item);
+            item = new MenuItem("Feedback and Suggestions");
+            item.Click += this.onFeedbackClick;
+            list.Add(item);
             this.troubleshootMenu.MenuItems.Clear();
             this.troubleshootMenu.MenuItems.AddRange(list.ToArray());
         }
 
-        public System.Windows.Forms.MenuItem addHelpItem(string name)
+        public MenuItem addHelpItem(string name)
         {
-            System.Windows.Forms.MenuItem item = new System.Windows.Forms.MenuItem(name);
+            MenuItem item = new MenuItem(name);
             this.helpItems.Add(item);
             this.layoutHelpMenu();
             return item;
         }
 
-        public System.Windows.Forms.MenuItem addHelpItem(string name, string title, string msg, MessageBoxImage img)
+        public MenuItem addHelpItem(string name, string title, string msg, MessageBoxImage img)
         {
-            System.Windows.Forms.MenuItem item = this.addHelpItem(name);
+            MenuItem item = this.addHelpItem(name);
             item.Click += (object sender, EventArgs args) =>
             {
                 System.Windows.MessageBox.Show(msg, title, MessageBoxButton.OK, img);
@@ -193,7 +193,7 @@ namespace Flick
             return item;
         }
 
-        public void removeHelpItem(System.Windows.Forms.MenuItem mi)
+        public void removeHelpItem(MenuItem mi)
         {
             if (mi != null)
             {
