@@ -423,27 +423,27 @@ namespace Flick
 			}
 			
 			// Send packet
-			JsonObject obj2 = new JsonObject();
-			obj2.Add("f", Server.Name);
-			obj2.Add("id", obj.Id);
-			obj2.Add("sid", "");
-			obj2.Add("w", obj.View.Width);
-			obj2.Add("ra", obj.Ratio);
-			obj2.Add("rt", obj.Rotation);
-			obj2.Add("dl", this.SendBytesTotal);
-			obj2.Add("n", obj.Filename);
-			obj2.Add("cr", obj.GetMetadata("flick.creator"));
+			JsonObject packet = new JsonObject();
+			packet.Add("f", Server.Name);
+			packet.Add("id", obj.Id);
+			packet.Add("sid", "");
+			packet.Add("w", obj.View.Width);
+			packet.Add("ra", obj.Ratio);
+			packet.Add("rt", obj.Rotation);
+			packet.Add("dl", this.SendBytesTotal);
+			packet.Add("n", obj.Filename);
+			packet.Add("cr", obj.GetMetadata("flick.creator"));
 			
 			// Add metadata
 			foreach (KeyValuePair<string, string> pair in obj.GetMetadata())
 			{
-				if (!obj2.ContainsKey(pair.Key))
+				if (!packet.ContainsKey(pair.Key))
 				{
-					obj2.Add(pair.Key, pair.Value);
+					packet.Add(pair.Key, pair.Value);
 				}
 			}
 			
-			this.sendPacket(obj2);
+			this.sendPacket(packet);
 			
 			// Start sending data
 			ThreadPool.QueueUserWorkItem(new WaitCallback(this._sendObject));
@@ -549,7 +549,7 @@ namespace Flick
 		}
 		
 		// Notifies the server that the remote device has identified itself (called on main thread)
-		private delegate void NotifyClosed();
+		private delegate void NotifyIdentified();
 		private void notifyIdentified()
 		{
 			Server.onSocketIdentified(this);
@@ -562,7 +562,7 @@ namespace Flick
 		}
 		
 		// Closes the socket and notifies the peer (called on main thread)
-		private delegate void NotifyIdentified();
+		private delegate void NotifyClosed();
 		private void notifyClosed()
 		{
 			this.State = FlickSocketState.Closed;
