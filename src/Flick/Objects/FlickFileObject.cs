@@ -71,7 +71,7 @@ namespace Flick.Objects {
             // order and the first matching ending wins, so archives come after the zipped documents.
             string fname = Filename.ToLower();
             if (fname.EndsWith(".jpg") || fname.EndsWith(".gif") || fname.EndsWith(".png") ||
-                fname.EndsWith(".jpeg") || fname.EndsWith(".tiff") || fname.EndsWith(".bmp") || fname.EndsWith(".gif")) {
+                fname.EndsWith(".jpeg") || fname.EndsWith(".tiff") || fname.EndsWith(".bmp")) {
                 icon.Source = getBitmap("DocumentImage.png");
             } else if (fname.EndsWith(".mp3") || fname.EndsWith(".mpa") || fname.EndsWith(".m4a") || fname.EndsWith(".flac") || fname.EndsWith(".wav") || fname.EndsWith(".ogg")) {
                 icon.Source = getBitmap("DocumentAudio.png");
