@@ -15,7 +15,6 @@ namespace Flick.Objects {
     using System.Windows.Media.Imaging;
     using System.Windows.Input;
     using System.Diagnostics;
-    using System.Xml.Linq;
     using System;
     using System.Reflection;
 
@@ -95,22 +94,22 @@ namespace Flick.Objects {
             base.onLoadComplete();
 
             try {
-                BitmapImage i = new BitmapImage();
-                i.BeginInit();
-                i.UriSource = new Uri(GetDataFile());
+                BitmapImage bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.UriSource = new Uri(GetDataFile());
                 // OnLoad reads the whole image while EndInit runs, so the data file is not kept
                 // open afterwards.
-                i.CacheOption = BitmapCacheOption.OnLoad;
-                i.EndInit();
-                i.DownloadCompleted += new EventHandler(onDownloadComplete);
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.EndInit();
+                bitmap.DownloadCompleted += new EventHandler(onDownloadComplete);
 
-                imgView.Source = i;
+                imgView.Source = bitmap;
                 imgView.Stretch = Stretch.UniformToFill;
 
                 // A bitmap that has already been decoded reports a width, so the ratio update runs
                 // at once instead of waiting for DownloadCompleted.
-                if (i.Width >= 1) {
-                    onDownloadComplete(i, null);
+                if (bitmap.Width >= 1) {
+                    onDownloadComplete(bitmap, null);
                 }
 
             } catch (Exception e) {

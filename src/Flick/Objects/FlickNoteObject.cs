@@ -15,14 +15,13 @@ namespace Flick.Objects {
     using System.Windows.Input;
     using System.Windows.Threading;
     using System.Diagnostics;
-    using System.Drawing.Drawing2D;
 
     public class FlickNoteObject : FlickObject {
         private TextBox textBox;
         private Label stopEditingLabel;
         
-        protected MenuItem openUrlMenuItem1;
-        protected MenuItem openUrlMenuItem2;
+        protected MenuItem unlockedOpenUrlMenuItem;
+        protected MenuItem lockedOpenUrlMenuItem;
 
         /// <summary>
         /// Keeps the most recently queued save so that a newer save can abort it while it is still
@@ -94,18 +93,18 @@ namespace Flick.Objects {
             base.setupMenu();
 
             unlockedMenu.Items.Add(new Separator());
-            openUrlMenuItem1 = new MenuItem();
-            openUrlMenuItem1.Header = "Open URL";
-            openUrlMenuItem1.Click += new RoutedEventHandler(onOpenURLClick);
-            openUrlMenuItem1.IsEnabled = false;
-            unlockedMenu.Items.Add(openUrlMenuItem1);
+            unlockedOpenUrlMenuItem = new MenuItem();
+            unlockedOpenUrlMenuItem.Header = "Open URL";
+            unlockedOpenUrlMenuItem.Click += new RoutedEventHandler(onOpenURLClick);
+            unlockedOpenUrlMenuItem.IsEnabled = false;
+            unlockedMenu.Items.Add(unlockedOpenUrlMenuItem);
 
             lockedMenu.Items.Add(new Separator());
-            openUrlMenuItem2 = new MenuItem();
-            openUrlMenuItem2.Header = "Open URL";
-            openUrlMenuItem2.Click += new RoutedEventHandler(onOpenURLClick);
-            openUrlMenuItem2.IsEnabled = false;
-            lockedMenu.Items.Add(openUrlMenuItem2);
+            lockedOpenUrlMenuItem = new MenuItem();
+            lockedOpenUrlMenuItem.Header = "Open URL";
+            lockedOpenUrlMenuItem.Click += new RoutedEventHandler(onOpenURLClick);
+            lockedOpenUrlMenuItem.IsEnabled = false;
+            lockedMenu.Items.Add(lockedOpenUrlMenuItem);
         }
 
         public override void onLoadComplete() {
@@ -162,8 +161,8 @@ namespace Flick.Objects {
         protected void checkURL() {
             Uri uri;
             bool valid = Uri.TryCreate(textBox.Text, UriKind.Absolute, out uri);
-            openUrlMenuItem1.IsEnabled = valid;
-            openUrlMenuItem2.IsEnabled = valid;
+            unlockedOpenUrlMenuItem.IsEnabled = valid;
+            lockedOpenUrlMenuItem.IsEnabled = valid;
         }
 
         /// <summary>
