@@ -10,8 +10,9 @@ namespace FormUtils
         {
             get
             {
+                const int WS_EX_NOACTIVATE = 0x08000000;
                 CreateParams p = base.CreateParams;
-                p.ExStyle = p.ExStyle | 134217728; // This is the WS_EX_NOACTIVATE style constant
+                p.ExStyle = p.ExStyle | WS_EX_NOACTIVATE;
                 return p;
             }
         }
