@@ -190,24 +190,24 @@ namespace Networking.Bonjour
             }
         }
 
-        public static void ProcessIntPtr(IntPtr svc, bool inBackground)
+        public static void ProcessServiceRef(IntPtr svc, bool inBackground)
         {
             if (inBackground)
             {
-                ThreadPool.QueueUserWorkItem(_processIntPtr, svc);
+                ThreadPool.QueueUserWorkItem(_processServiceRef, svc);
             }
             else
             {
-                _processIntPtr(svc);
+                _processServiceRef(svc);
             }
         }
 
-        private static void _processIntPtr(object o)
+        private static void _processServiceRef(object o)
         {
             IntPtr d = (IntPtr)o;
             do
             {
-            } while (Native.DNSServiceProcessResult(d) == 0);
+            } while (Native.DNSServiceProcessResult(d) == ServiceError.NoError);
         }
     }
 

@@ -17,7 +17,7 @@ namespace Networking.Bonjour
         public uint ServiceInterfaceIndex { get; set; }
         public UInt16 Port { get; set; }
 
-        public IntPtr publishIntPtr;
+        public IntPtr publishServiceRef;
         public IntPtr resolveServiceRef;
 
         public TxtRecord TxtRecord { get; protected set; }
@@ -58,22 +58,22 @@ namespace Networking.Bonjour
         {
             var txtRecord = TxtRecord.GetBytes();
             var port = (ushort)IPAddress.HostToNetworkOrder((short)Port);
-            var err = Native.DNSServiceRegister(out publishIntPtr, Native.ServiceFlags.Add, this.ServiceInterfaceIndex, this.ServiceName, this.ServiceType, this.ServiceDomain, null, port, (ushort)txtRecord.Length, txtRecord, registerReplyCallback, new System.IntPtr(0));
+            var err = Native.DNSServiceRegister(out publishServiceRef, Native.ServiceFlags.Add, this.ServiceInterfaceIndex, this.ServiceName, this.ServiceType, this.ServiceDomain, null, port, (ushort)txtRecord.Length, txtRecord, registerReplyCallback, System.IntPtr.Zero);
 
             if (err != Native.ServiceError.NoError)
             {
                 return;
             }
 
-            Native.ProcessIntPtr(publishIntPtr, true);
+            Native.ProcessServiceRef(publishServiceRef, true);
         }
 
         public void Unpublish()
         {
-            if (this.publishIntPtr != System.IntPtr.Zero)
+            if (this.publishServiceRef != System.IntPtr.Zero)
             {
-                Native.DNSServiceRefDeallocate(this.publishIntPtr);
-                this.publishIntPtr = System.IntPtr.Zero;
+                Native.DNSServiceRefDeallocate(this.publishServiceRef);
+                this.publishServiceRef = System.IntPtr.Zero;
             }
         }
 
@@ -93,7 +93,7 @@ namespace Networking.Bonjour
                 return;
             }
 
-            Native.ProcessIntPtr(resolveServiceRef, true);
+            Native.ProcessServiceRef(resolveServiceRef, true);
         }
 
         protected void onServiceResolveReply(IntPtr sdRef, Native.ServiceFlags flags, uint interfaceIndex, Native.ServiceError errorCode, string fullname, string hosttarget, UInt16 port, UInt16 txtLen, IntPtr txtRecord, IntPtr context)
@@ -108,14 +108,14 @@ namespace Networking.Bonjour
             var err = Native.DNSServiceQueryRecord(out ipv4Ref, Native.ServiceFlags.None, interfaceIndex, hosttarget, Native.ServiceType.A, Native.ServiceClass.IN, proxy, System.IntPtr.Zero);
             if (err == Native.ServiceError.NoError)
             {
-                Native.ProcessIntPtr(ipv4Ref, false);
+                Native.ProcessServiceRef(ipv4Ref, false);
             }
 
             IntPtr ipv6Ref;
             err = Native.DNSServiceQueryRecord(out ipv6Ref, Native.ServiceFlags.None, interfaceIndex, hosttarget, Native.ServiceType.AAAA, Native.ServiceClass.IN, proxy, System.IntPtr.Zero);
             if (err == Native.ServiceError.NoError)
             {
-                Native.ProcessIntPtr(ipv6Ref, false);
+                Native.ProcessServiceRef(ipv6Ref, false);
             }
 
             if (OnResolved != null && OnResolved.GetInvocationList().Length > 0)

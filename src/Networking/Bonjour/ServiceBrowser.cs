@@ -28,7 +28,7 @@ namespace Networking.Bonjour
                 return;
             }
             
-            Native.ProcessIntPtr(serviceRef, true);
+            Native.ProcessServiceRef(serviceRef, true);
         }
 
         protected void onBrowseCallback(IntPtr sdRef, Native.ServiceFlags flags, uint interfaceIndex, Native.ServiceError errorCode, string serviceName, string serviceType, string replyDomain, IntPtr context)
