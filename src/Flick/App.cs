@@ -70,8 +70,8 @@ namespace Flick
 			Exception e = args.ExceptionObject as Exception;
 			
 			// Write to file
-			string str = "Flick crash " + DateTime.Now + ":\r\n" + e + "\r\n\r\n";
-			File.AppendAllText(Path.Combine(Path.GetTempPath(), "FlickError.log"), str);
+			string entry = "Flick crash " + DateTime.Now + ":\r\n" + e + "\r\n\r\n";
+			File.AppendAllText(Path.Combine(Path.GetTempPath(), "FlickError.log"), entry);
 			
 			// Throw, so that Windows is informed that the process has crashed
 			throw e;
@@ -92,10 +92,10 @@ namespace Flick
 			ThreadPool.QueueUserWorkItem(this._showFirstRunMessage);
 			
 			// Start Flick server
-			Flick.Server.Start();
+			Server.Start();
 			
 			// Load the Flicktop
-			this.flicktop = new Flick.Flicktop();
+			this.flicktop = new Flicktop();
 			
 			// Show tray icon
 			this.trayIcon = new TrayIcon();
@@ -263,15 +263,15 @@ namespace Flick
 				WebClient client = new WebClient();
 				
 				// Request the version info
-				string str = client.DownloadString("https://updates.example/flick-windows-update.json");
-				if (str == null || str.Length == 0)
+				string json = client.DownloadString("https://updates.example/flick-windows-update.json");
+				if (json == null || json.Length == 0)
 				{
 					// No version info available
 					return;
 				}
 				
 				// Convert string to object
-				var updateInfo = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(str);
+				var updateInfo = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(json);
 				
 				// Retrieve variables
 				string newVersionString = updateInfo.GetString("version");
